@@ -33,6 +33,8 @@ namespace ForsakenRunes.Tests
             // After the release, the press dismisses the quote and the player runs again.
             Assert.Contains("Character quote dismissed by player.", status);
             Assert.DoesNotContain("text", frames[12]);
+            // MADELINE keeps the player's own sprite.
+            Assert.DoesNotContain("forsakenrunes/", frames[12]);
             Assert.Contains("player sprite facing Left", frames[12]);
         }
 

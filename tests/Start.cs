@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace ForsakenRunes.Tests
@@ -34,6 +35,29 @@ namespace ForsakenRunes.Tests
             }
             string status = Path.Combine(data, "Celeste", "ForsakenRunes", "status.txt");
             return (Regex.Split(output.Trim(), "\n(?! )"), File.Exists(status) ? File.ReadAllText(status) : "");
+        }
+
+        // The input that opens the menu, moves right that many times and picks that character, then
+        // skips and dismisses its quote: six lines, and two more for each move.
+        public static string Choose(int moves)
+        {
+            return "\n" + string.Concat(Enumerable.Repeat("right\n20\n", moves)) + "jump\n\njump\n\njump\n";
+        }
+
+        // A copy of the start's folder without one of the mod's files. The platforms' native
+        // libraries are linked, not copied.
+        public static string FolderWithout(string file)
+        {
+            string folder = Directory.CreateTempSubdirectory("forsakenrunes").FullName;
+            foreach (string path in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(folder, Path.GetRelativePath(AppContext.BaseDirectory, path));
+                if (copy.Contains("runtimes") || path.EndsWith(file)) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(path, copy);
+            }
+            Directory.CreateSymbolicLink(Path.Combine(folder, "runtimes"), Path.Combine(AppContext.BaseDirectory, "runtimes"));
+            return folder;
         }
 
         // The name that the menu shows in yellow.
