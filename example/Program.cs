@@ -37,7 +37,7 @@ namespace ForsakenRunes.Example
             while ((line = Console.ReadLine()) != null)
             {
                 string[] held = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                int frames = 1;
+                int frames;
                 if (held.Length > 0 && int.TryParse(held[0], out frames)) held = held.Skip(1).ToArray();
                 else frames = 1;
                 foreach (string unknown in held.Except(words))

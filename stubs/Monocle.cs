@@ -14,7 +14,7 @@ namespace Monocle
     public static class Engine
     {
         public static Scene Scene { get; set; }
-        public static float DeltaTime { get; set; } = 1f / 60f;
+        public static float DeltaTime { get; } = 1f / 60f;
     }
 
     public class Scene

@@ -51,8 +51,9 @@ namespace ForsakenRunes.Tests
             string folder = Directory.CreateTempSubdirectory("forsakenrunes").FullName;
             foreach (string path in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
             {
-                string copy = Path.Combine(folder, Path.GetRelativePath(AppContext.BaseDirectory, path));
-                if (copy.Contains("runtimes") || path.EndsWith(file)) continue;
+                string relative = Path.GetRelativePath(AppContext.BaseDirectory, path);
+                if (relative.StartsWith("runtimes") || Path.GetFileName(path) == file) continue;
+                string copy = Path.Combine(folder, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(path, copy);
             }
