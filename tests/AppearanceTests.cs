@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -16,17 +15,12 @@ namespace ForsakenRunes.Tests
             return "forsakenrunes/" + frames + (int)(time * perSecond) % 4 + " 32x64 at ";
         }
 
-        static string Repeat(string line, int count)
-        {
-            return string.Concat(Enumerable.Repeat(line, count));
-        }
-
         [Fact]
         public void ChosenCharacterIsDrawnByFacingCycleScaleAndFoot()
         {
             // Noelle stands on frame 0, runs at 8 frames a second and flies at 12, her bottom edge on
             // the player's position: 120 - 64 * 0.6 / 2.
-            var (frames, _) = Start.Run(Start.Choose(0) + "\n" + Repeat("left\n", 20) + Repeat("right jump\n", 20));
+            var (frames, _) = Start.Run(Start.Choose(0) + "\n" + Start.Repeat("left\n", 20) + Start.Repeat("right jump\n", 20));
             Assert.Contains("forsakenrunes/NoelleRight0 32x64 at 160,100.8 scale 0.6 color 255,255,255,255", frames[6]);
             Assert.DoesNotContain("player ", frames[6]);
             for (int i = 7; i < 27; i++)
@@ -35,7 +29,7 @@ namespace ForsakenRunes.Tests
                 Assert.Contains(Cycle(frames[i], "NoelleRight", 12f), frames[i]);
 
             // Ralsei flies with his own jump frames at 10 a second, at his own scale.
-            (frames, _) = Start.Run(Start.Choose(2) + Repeat("jump\n", 20));
+            (frames, _) = Start.Run(Start.Choose(2) + Start.Repeat("jump\n", 20));
             for (int i = 10; i < 30; i++)
                 Assert.Contains(Cycle(frames[i], "RalseiJump", 10f) + "160,99.2 scale 0.65", frames[i]);
 

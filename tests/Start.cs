@@ -41,7 +41,12 @@ namespace ForsakenRunes.Tests
         // skips and dismisses its quote: six lines, and two more for each move.
         public static string Choose(int moves)
         {
-            return "\n" + string.Concat(Enumerable.Repeat("right\n20\n", moves)) + "jump\n\njump\n\njump\n";
+            return "\n" + Repeat("right\n20\n", moves) + "jump\n\njump\n\njump\n";
+        }
+
+        public static string Repeat(string line, int count)
+        {
+            return string.Concat(Enumerable.Repeat(line, count));
         }
 
         // A copy of the start's folder without one of the mod's files. The platforms' native
