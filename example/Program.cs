@@ -3,11 +3,11 @@
 // what the host stand-in in stubs/ drew in the line's last frame.
 //
 // A line's words are the buttons held: left right up down jump confirm. A button counts as pressed
-// on the first frame its word appears. "die" kills the player, "respawn" puts a new player in the
-// same level and session, "restart" begins a new level with a new session; each acts once, before
-// the line's frames. A leading number runs the line for that many frames. At the end of input the
-// module is unloaded and one frame more is rendered. An optional argument sets the level's lighting
-// darkness (Lighting.Alpha).
+// on the first frame its word appears. "die" kills the player, "respawn" reloads the level in the
+// same session, as a retry or a respawn after a death does, with a new player, "restart" begins a
+// new level with a new session; each acts once, before the line's frames. A leading number runs
+// the line for that many frames. At the end of input the module is unloaded and one frame more is
+// rendered. An optional argument sets the level's lighting darkness (Lighting.Alpha).
 using System;
 using System.Globalization;
 using System.Linq;
@@ -44,7 +44,11 @@ namespace ForsakenRunes.Example
                     Console.Error.WriteLine("unknown word: " + unknown);
 
                 if (held.Contains("restart")) BeginLevel();
-                if (held.Contains("respawn")) AddPlayer();
+                if (held.Contains("respawn"))
+                {
+                    level.Reload();
+                    AddPlayer();
+                }
                 if (held.Contains("die")) player.Die(Vector2.Zero);
                 for (int i = 0; i < frames; i++)
                     RunFrame(held);
@@ -68,8 +72,6 @@ namespace ForsakenRunes.Example
 
         static void AddPlayer()
         {
-            // A respawn replaces the player that was there, if it still lives.
-            if (player != null) player.RemoveSelf();
             player = new Player(new Vector2(160f, 120f));
             level.Add(player);
         }

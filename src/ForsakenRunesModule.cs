@@ -261,6 +261,11 @@ namespace Celeste.Mod.ForsakenRunes
             WriteStatus("Selected character: " + character.ToString());
         }
 
+        internal static void CloseSelection()
+        {
+            selectionActive = false;
+        }
+
         internal static int HeartAnimationFrameCount
         {
             // This returns 1 rather than 0 when the frames are missing, so the modulo in
@@ -577,9 +582,18 @@ namespace Celeste.Mod.ForsakenRunes
             this.player = player;
             // The menu opens on the last chosen character. After a session reset that is Noelle.
             selected = (int)ForsakenRunesModule.SelectedCharacter;
-            // The HUD tag draws the menu in screen space, and PauseUpdate keeps it responding
-            // while paused.
+            // The HUD tag draws the menu in the 1920x1080 screen space, six times the 320x180
+            // game view, and PauseUpdate keeps it responding while paused.
             Tag = (int)Tags.HUD | (int)Tags.PauseUpdate;
+        }
+
+        public override void Removed(Scene scene)
+        {
+            base.Removed(scene);
+            // A retry or a respawn reloads the level and removes the menu before a choice is made.
+            // Clearing the flag lets the render hook open a new one for the new player instead of
+            // keeping that player frozen.
+            ForsakenRunesModule.CloseSelection();
         }
 
         public override void Update()
@@ -691,27 +705,27 @@ namespace Celeste.Mod.ForsakenRunes
                 RenderQuote();
                 return;
             }
-            Draw.Rect(5f, 35f, 310f, 112f, new Color(8, 8, 18, 245));
-            ActiveFont.DrawOutline("CHOISIS TON PERSONNAGE", new Vector2(160f, 43f), new Vector2(0.5f), new Vector2(0.35f), Color.White, 1f, Color.Black);
-            float preferredSpacing = 48f;
-            // The spacing is capped at 48 units. With 6 names, 280 / 5 = 56, so 48 is used and the
-            // first option sits at x = 160 - 5 * 48 / 2 = 40.
-            float spacing = System.Math.Min(preferredSpacing, 280f / (names.Length - 1));
-            float first = 160f - ((names.Length - 1) * spacing * 0.5f);
+            Draw.Rect(30f, 210f, 1860f, 672f, new Color(8, 8, 18, 245));
+            ActiveFont.DrawOutline("CHOISIS TON PERSONNAGE", new Vector2(960f, 258f), new Vector2(0.5f), new Vector2(2.1f), Color.White, 1f, Color.Black);
+            float preferredSpacing = 288f;
+            // The spacing is capped at 288 units. With 6 names, 1680 / 5 = 336, so 288 is used and
+            // the first option sits at x = 960 - 5 * 288 / 2 = 240.
+            float spacing = System.Math.Min(preferredSpacing, 1680f / (names.Length - 1));
+            float first = 960f - ((names.Length - 1) * spacing * 0.5f);
             for (int i = 0; i < names.Length; i++)
             {
                 float x = first + i * spacing;
                 if (i == selected)
-                    Draw.Rect(x - 19f, 72f, 38f, 58f, new Color(55, 55, 82));
+                    Draw.Rect(x - 114f, 432f, 228f, 348f, new Color(55, 55, 82));
                 PlayableCharacter character = (PlayableCharacter)i;
                 MTexture option = ForsakenRunesModule.Preview(character);
                 if (option != null)
-                    option.DrawCentered(new Vector2(x, 93f), Color.White, new Vector2(0.31f));
+                    option.DrawCentered(new Vector2(x, 558f), Color.White, new Vector2(1.86f));
                 else
-                    ActiveFont.DrawOutline(names[i].Substring(0, 1), new Vector2(x, 86f), new Vector2(0.5f), new Vector2(0.5f), Color.White, 1f, Color.Black);
-                ActiveFont.DrawOutline(names[i], new Vector2(x, 119f), new Vector2(0.5f), new Vector2(0.15f), i == selected ? Color.Yellow : Color.White, 1f, Color.Black);
+                    ActiveFont.DrawOutline(names[i].Substring(0, 1), new Vector2(x, 516f), new Vector2(0.5f), new Vector2(3f), Color.White, 1f, Color.Black);
+                ActiveFont.DrawOutline(names[i], new Vector2(x, 714f), new Vector2(0.5f), new Vector2(0.9f), i == selected ? Color.Yellow : Color.White, 1f, Color.Black);
             }
-            ActiveFont.DrawOutline("GAUCHE / DROITE : CHOISIR   |   SAUT : VALIDER", new Vector2(160f, 140f), new Vector2(0.5f), new Vector2(0.18f), Color.LightGray, 1f, Color.Black);
+            ActiveFont.DrawOutline("GAUCHE / DROITE : CHOISIR   |   SAUT : VALIDER", new Vector2(960f, 840f), new Vector2(0.5f), new Vector2(1.08f), Color.LightGray, 1f, Color.Black);
         }
 
         static string[] GetQuote(PlayableCharacter character)
@@ -735,11 +749,11 @@ namespace Celeste.Mod.ForsakenRunes
 
         void RenderQuote()
         {
-            Draw.Rect(8f, 118f, 304f, 60f, Color.White);
-            Draw.Rect(11f, 121f, 298f, 54f, Color.Black);
+            Draw.Rect(48f, 708f, 1824f, 360f, Color.White);
+            Draw.Rect(66f, 726f, 1788f, 324f, Color.Black);
             if (ForsakenRunesModule.DialogueCorner != null)
             {
-                ForsakenRunesModule.DialogueCorner.DrawCentered(new Vector2(18f, 128f), Color.White, new Vector2(0.75f));
+                ForsakenRunesModule.DialogueCorner.DrawCentered(new Vector2(108f, 768f), Color.White, new Vector2(4.5f));
             }
             int firstLineCount = System.Math.Min(quoteRevealedCharacters, quoteLines[0].Length);
             // Characters revealed beyond the first line's length count toward the second line.
@@ -747,10 +761,10 @@ namespace Celeste.Mod.ForsakenRunes
             int secondLineCount = System.Math.Max(0, quoteRevealedCharacters - quoteLines[0].Length);
             string firstLine = quoteLines[0].Substring(0, firstLineCount);
             string secondLine = quoteLines[1].Substring(0, System.Math.Min(secondLineCount, quoteLines[1].Length));
-            ActiveFont.DrawOutline("* " + firstLine, new Vector2(160f, 128f), new Vector2(0.5f, 0f), new Vector2(0.32f), Color.White, 1f, Color.Black);
-            ActiveFont.DrawOutline("* " + secondLine, new Vector2(160f, 148f), new Vector2(0.5f, 0f), new Vector2(0.32f), Color.White, 1f, Color.Black);
+            ActiveFont.DrawOutline("* " + firstLine, new Vector2(960f, 768f), new Vector2(0.5f, 0f), new Vector2(1.92f), Color.White, 1f, Color.Black);
+            ActiveFont.DrawOutline("* " + secondLine, new Vector2(960f, 888f), new Vector2(0.5f, 0f), new Vector2(1.92f), Color.White, 1f, Color.Black);
             if (quoteRevealedCharacters >= quoteLines[0].Length + quoteLines[1].Length)
-                ActiveFont.DrawOutline("SAUT : CONTINUER", new Vector2(160f, 167f), new Vector2(0.5f, 1f), new Vector2(0.16f), Color.LightGray, 1f, Color.Black);
+                ActiveFont.DrawOutline("SAUT : CONTINUER", new Vector2(960f, 1002f), new Vector2(0.5f, 1f), new Vector2(0.96f), Color.LightGray, 1f, Color.Black);
         }
 
         char GetQuoteCharacter(int index)

@@ -27,8 +27,16 @@ namespace Celeste
         {
             On.Celeste.Level.CallBegin(this, self => base.Begin());
         }
+
+        // A retry or a respawn after a death reloads the level in the same session: every entity
+        // leaves, and the caller adds the new player.
+        public void Reload()
+        {
+            RemoveAll();
+        }
     }
 
+    // HUD entities draw in the 1920x1080 screen space, six times the 320x180 game view.
     [Flags]
     public enum Tags
     {

@@ -63,10 +63,16 @@ namespace Monocle
                 entity.Render();
         }
 
+        // Every entity leaves at the next update.
+        internal void RemoveAll()
+        {
+            toRemove.AddRange(entities);
+        }
+
         void UpdateLists()
         {
             foreach (Entity entity in toRemove)
-                if (entities.Remove(entity)) entity.Scene = null;
+                if (entities.Remove(entity)) entity.Removed(this);
             foreach (Entity entity in toAdd)
             {
                 entities.Add(entity);
@@ -106,6 +112,11 @@ namespace Monocle
 
         public virtual void Render()
         {
+        }
+
+        public virtual void Removed(Scene scene)
+        {
+            Scene = null;
         }
 
         public void RemoveSelf()

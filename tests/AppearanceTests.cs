@@ -69,11 +69,13 @@ namespace ForsakenRunes.Tests
         [Fact]
         public void MenuShowsEachCharactersPreview()
         {
+            // The HUD draws in 1920x1080 screen space, six times the 320x180 game view.
             var (frames, _) = Start.Run("\n\n");
-            foreach (var (name, x) in new[] { ("Noelle", 40), ("Ralsei", 136), ("Susie", 184), ("Kris", 232), ("Berdly", 280) })
-                Assert.Contains("forsakenrunes/" + name + "Left0 32x64 at " + x + ",93 scale 0.31", frames[1]);
+            Assert.Contains("rect 1860x672 at 30,210 scale 1", frames[1]);
+            foreach (var (name, x) in new[] { ("Noelle", 240), ("Ralsei", 816), ("Susie", 1104), ("Kris", 1392), ("Berdly", 1680) })
+                Assert.Contains("forsakenrunes/" + name + "Left0 32x64 at " + x + ",558 scale 1.86", frames[1]);
             // Madeline has no preview: her initial stands in its place.
-            Assert.Contains("text \"M\" at 88,86", frames[1]);
+            Assert.Contains("text \"M\" at 528,516", frames[1]);
         }
 
         [Fact]

@@ -9,12 +9,14 @@ namespace ForsakenRunes.Tests
         [Fact]
         public void FirstFrameOpensTheMenuAndFreezesThePlayer()
         {
-            var (frames, status) = Start.Run("\n3 left\n");
+            var (frames, status) = Start.Run("\n3 left\nrespawn\n\n");
             foreach (string name in new[] { "NOELLE", "MADELINE", "RALSEI", "SUSIE", "KRIS", "BERDLY" })
                 Assert.Contains("\"" + name + "\"", frames[1]);
             // Held left moves the choice, not the frozen player.
             Assert.Contains("player sprite facing Right", frames[1]);
             Assert.Contains("Character selection menu active.", status);
+            // A reload in the same session before a choice opens the menu again for the new player.
+            Assert.Contains(Title, frames[3]);
         }
 
         [Fact]
@@ -27,7 +29,7 @@ namespace ForsakenRunes.Tests
             Assert.Equal("MADELINE", Start.Chosen(frames[5]));
             Assert.Contains("Selected character: Madeline", status);
             // One frame of typing shows the first letter; a press shows the rest.
-            Assert.Contains("text \"* U\" at", frames[8]);
+            Assert.Contains("text \"* U\" at 960,768 scale 1.92", frames[8]);
             Assert.Contains("text \"* Je peux le faire, un pas apres l'autre.\"", frames[9]);
             Assert.Contains("Character quote displayed for MADELINE.", status);
             // After the release, the press dismisses the quote and the player runs again.

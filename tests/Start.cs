@@ -69,7 +69,7 @@ namespace ForsakenRunes.Tests
         // The name that the menu shows in yellow.
         public static string Chosen(string frame)
         {
-            return Regex.Match(frame, "text \"(\\w+)\" at \\S+ scale 0.15 color 255,255,0,").Groups[1].Value;
+            return Regex.Match(frame, "text \"(\\w+)\" at \\S+ scale 0.9 color 255,255,0,").Groups[1].Value;
         }
     }
 }
