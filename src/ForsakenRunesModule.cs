@@ -195,7 +195,7 @@ namespace Celeste.Mod.ForsakenRunes
                         : SelectedCharacter == PlayableCharacter.Berdly ? 0.75f : 0.6f;
             // Kris always, and Berdly on walk frames 1 and 3, is pushed down by one source pixel
             // after scaling (0.75 units), so those frames sit on the ground.
-            float vismaskFootSquash = SelectedCharacter == PlayableCharacter.Kris
+            float footOffset = SelectedCharacter == PlayableCharacter.Kris
                 || (SelectedCharacter == PlayableCharacter.Berdly
                     && (frameIndex == 1 || frameIndex == 3)) ? 1f : 0f;
             // DrawCentered places the texture's middle at this point, so lifting it by half the
@@ -203,7 +203,7 @@ namespace Celeste.Mod.ForsakenRunes
             // 64-high frame at scale 0.6 is lifted 19.2 units.
             Vector2 position = new Vector2(
                 player.Position.X,
-                player.Position.Y - currentFrame.Height * sourceScale * 0.5f + vismaskFootSquash * sourceScale);
+                player.Position.Y - currentFrame.Height * sourceScale * 0.5f + footOffset * sourceScale);
             Color tint = TintForLevel(Color.White, level);
             currentFrame.DrawCentered(position, tint, new Vector2(sourceScale));
         }
