@@ -223,9 +223,9 @@ namespace Celeste.Mod.ForsakenRunes
             // 0.5 and a base colour red of 0, red becomes 255 * Lerp(1, 0, 0.5) = 127. Alpha is
             // left as it is.
             return new Color(
-                (int)(byte)(baseTint.R * MathHelper.Lerp(1f, lightColor.R / 255f, darkness)),
-                (int)(byte)(baseTint.G * MathHelper.Lerp(1f, lightColor.G / 255f, darkness)),
-                (int)(byte)(baseTint.B * MathHelper.Lerp(1f, lightColor.B / 255f, darkness)),
+                (byte)(baseTint.R * MathHelper.Lerp(1f, lightColor.R / 255f, darkness)),
+                (byte)(baseTint.G * MathHelper.Lerp(1f, lightColor.G / 255f, darkness)),
+                (byte)(baseTint.B * MathHelper.Lerp(1f, lightColor.B / 255f, darkness)),
                 baseTint.A);
         }
 
@@ -614,12 +614,10 @@ namespace Celeste.Mod.ForsakenRunes
                 // Quotes are assumed to always have exactly two lines, which is what GetQuote
                 // returns.
                 int totalQuoteCharacters = quoteLines[0].Length + quoteLines[1].Length;
-                bool allCharactersShown = quoteRevealedCharacters >= totalQuoteCharacters;
 
-                if (!allCharactersShown)
+                if (quoteRevealedCharacters < totalQuoteCharacters)
                 {
-                    bool skipTypewriter = Input.MenuConfirm.Pressed || Input.Jump.Pressed;
-                    if (skipTypewriter)
+                    if (Input.MenuConfirm.Pressed || Input.Jump.Pressed)
                     {
                         quoteRevealedCharacters = totalQuoteCharacters;
                     }
@@ -717,8 +715,7 @@ namespace Celeste.Mod.ForsakenRunes
                 float x = first + i * spacing;
                 if (i == selected)
                     Draw.Rect(x - 114f, 432f, 228f, 348f, new Color(55, 55, 82));
-                PlayableCharacter character = (PlayableCharacter)i;
-                MTexture option = ForsakenRunesModule.Preview(character);
+                MTexture option = ForsakenRunesModule.Preview((PlayableCharacter)i);
                 if (option != null)
                     option.DrawCentered(new Vector2(x, 558f), Color.White, new Vector2(1.86f));
                 else
